@@ -26,7 +26,7 @@ namespace EldeTra.Tests
             }
             finally
             {
-                Process.GetProcessById(shell.Id).Kill();
+                shell.Kill();
             }
         }
 
