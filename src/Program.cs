@@ -87,6 +87,7 @@ namespace EldeTra
                         match.Dispose();
                     }
                 }
+                ReleaseSingleInstanceMutex();
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = executablePath,
