@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing.Text;
 using System.IO;
-using System.Management;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
