@@ -48,7 +48,7 @@ namespace EldeTra
                 request.Method = "GET";
                 request.Timeout = 2500;
                 request.ReadWriteTimeout = 2500;
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                 }
                 return true;
